@@ -1,0 +1,102 @@
+using System;
+using System.Data;
+using System.Xml.Schema;
+using System.IO;  
+using System.Windows.Forms;
+using System.Xml.Serialization;
+
+namespace Renvaren.FieldForms
+{
+	public class SQLParser
+	{
+		private string m_Connection = null;
+
+		public SQLParser()
+		{
+			m_Connection = null;
+		}
+
+		public SQLParser(string conn)
+		{
+			m_Connection  = conn;
+		}
+
+		/// <summary>
+		/// If both files exist, the first table is returned unfiltered. Otherwise the data file's
+		/// name without extension, such as "Open" for "Open.xml", is looked up as a stored query.
+		/// </summary>
+		public DataView ExecuteDataSource(ref DataSet m_Queries, string xmlData, string xsdSchema, ref bool isQuery)
+		{
+			if(File.Exists(xmlData) && File.Exists(xsdSchema))
+			{
+				isQuery = false;
+				DataSet m_dsData = new DataSet();
+
+				m_dsData.ReadXmlSchema(xsdSchema);
+				m_dsData.ReadXml(xmlData);
+
+				DataView dv = new DataView(m_dsData.Tables[0]) ; 
+				return dv;
+			}
+			// get query
+			string sQueryName = Path.GetFileNameWithoutExtension(xmlData);			
+			if(m_Queries != null && m_Queries.Tables.Contains("Queries"))
+			{
+				foreach(DataRow dr in m_Queries.Tables["Queries"].Rows)
+				{
+					// The first row with a matching name wins.
+					if(Convert.ToString(dr["Name"]) == sQueryName)
+					{
+						isQuery = true;
+																		
+						string sCommand = Convert.ToString(dr["Content"]);
+						DataView dvQuery = ExecuteCommand(sCommand);
+
+						return dvQuery; 
+					}
+				}
+			}
+			// isQuery is left unchanged when nothing matches.
+			throw new FileNotFoundException("Query '"+sQueryName+"' not found");
+		}
+
+		public DataView ExecuteCommand(string command)
+		{
+
+			DataTable dta = null;		
+			if ( Connection == null)
+			{
+				throw new ArgumentException("Connection not set!");
+			}
+			
+
+			SQLParseSelect parse = new SQLParseSelect(command);
+
+			// read a table 
+			
+			try
+			{
+				DataSet m_Data = new DataSet();
+		
+				// Connection is used as a raw path prefix, so it needs its own trailing separator.
+				m_Data.ReadXmlSchema(Connection+parse.TableName+".xsd");
+				m_Data.ReadXml(Connection+parse.TableName+".xml");
+				dta = m_Data.Tables[parse.TableName];
+			}
+			catch
+			{
+				// Any schema or data read failure is reported as a missing table.
+				throw new Exception("SQLParse: Specified table '"+parse.TableName+"' could not be found");
+			}
+
+			DataView dv = new DataView(dta, parse.WhereClause, parse.SortClause, DataViewRowState.ModifiedCurrent|DataViewRowState.CurrentRows);
+			return dv ; 
+		}
+
+		public string Connection
+		{
+			get{ return m_Connection; }
+			set{ m_Connection = value;}
+		}
+	}
+}
