@@ -37,6 +37,10 @@ namespace Renvaren.FieldForms
         public ALForm()
         {
             InitializeComponent();
+            // The device shows the toolbar in the menu bar below the window; on the desktop it
+            // docks inside the window, so it goes at the bottom, under the 240x270 view.
+            toolBar1.Dock = DockStyle.Bottom;
+            ClientSize = new Size(240, 270 + toolBar1.Height);
 
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.back16x16.ico")));
             toolBar1.ImageList = imageList1;
@@ -320,6 +324,10 @@ namespace Renvaren.FieldForms
             // This is a static setting, so it affects every DetailView, not just this form's.
             Renvaren.Controls.DetailView.KeyNavigation = true;
             InitializeComponent();
+            // The device shows the toolbar in the menu bar below the window; on the desktop it
+            // docks inside the window, so it goes at the bottom, under the 240x270 view.
+            toolBar1.Dock = DockStyle.Bottom;
+            ClientSize = new Size(240, 270 + toolBar1.Height);
 
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.left16x16.ico")));
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.right16x16.ico")));

@@ -342,6 +342,10 @@ namespace Renvaren.FieldForms
         public MainForm2()
         {
             InitializeComponent();
+            // The device shows the toolbar in the menu bar below the window; on the desktop it
+            // docks inside the window, so it goes at the bottom, under the 240x270 view.
+            toolBar1.Dock = DockStyle.Bottom;
+            ClientSize = new Size(240, 270 + toolBar1.Height);
 
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.back16x16.ico")));
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.refresh16x16.ico")));
@@ -429,7 +433,7 @@ namespace Renvaren.FieldForms
         internal void ShowFile(string file)
         {
             DataTable dtDefinition = m_dataSet.Tables["definition"];
-            m_folder = Path.GetDirectoryName(file) + "\\";
+            m_folder = Path.GetDirectoryName(file) + Path.DirectorySeparatorChar;
             
             Row row = LoadDirPropertyRow(m_folder);
 
@@ -676,10 +680,10 @@ namespace Renvaren.FieldForms
                 // Try to load Queries table
                 //
                 m_Queries = null;
-                if (File.Exists(folder + "\\" + (string)dir["QUERIES"] + ".xml"))
+                if (File.Exists(folder + Path.DirectorySeparatorChar + (string)dir["QUERIES"] + ".xml"))
                 {
                     m_Queries = new DataSet("Queries");
-                    m_Queries.ReadXml(folder + "\\" + (string)dir["QUERIES"] + ".xml");
+                    m_Queries.ReadXml(folder + Path.DirectorySeparatorChar + (string)dir["QUERIES"] + ".xml");
                 }
 
                 string[] forms_file = Directory.GetFiles(folder, "*.xrf");

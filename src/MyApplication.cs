@@ -91,9 +91,9 @@ namespace Renvaren.FieldForms
 					// BufferSize comes back as the byte count including the two-byte UTF-16
 					// terminator. For example, "\Forms" returns 14 bytes and 12 are decoded.
 					m_sFormsFolder = Encoding.Unicode.GetString(Buffer, 0, BufferSize-2);
-					// Callers append file names directly, so the folder must end in a backslash.
-					if( !m_sFormsFolder.EndsWith(@"\") )
-						m_sFormsFolder += @"\";
+					// Callers append file names directly, so the folder must end in a directory separator.
+					if( !m_sFormsFolder.EndsWith(Path.DirectorySeparatorChar.ToString()) )
+						m_sFormsFolder += Path.DirectorySeparatorChar;
 				}
 				else
 					throw new Exception("Cannot open registry key");
