@@ -236,9 +236,9 @@ namespace Renvaren.FieldForms
             {
                 switch(e.KeyCode)
                 {
-                    // With a row selected, Up stops at index 0.
+                    // With a row selected, Up stops at index 0 and Down at the last row.
                     case Keys.Up   : advancedList1.ActiveRowIndex += (advancedList1.ActiveRowIndex > 0) ? -1 : 0; break;
-                    case Keys.Down : advancedList1.ActiveRowIndex += (advancedList1.ActiveRowIndex < advancedList1.DataRows.Count) ? 1 : 0; break;
+                    case Keys.Down : advancedList1.ActiveRowIndex += (advancedList1.ActiveRowIndex < advancedList1.DataRows.Count - 1) ? 1 : 0; break;
                     case Keys.Enter: break;
                     case Keys.Right: break;
                 }
@@ -822,7 +822,7 @@ namespace Renvaren.FieldForms
                         SQLParser p = new SQLParser(m_Folder);
                         // m_Folder is joined directly to the file name, so it must end with a path
                         // separator.
-                        DataView wData = p.ExecuteDataSource(ref m_Queries, m_Folder + strFileName + ".xsd", m_Folder + strFileName + ".xml", ref bRequeryable);
+                        DataView wData = p.ExecuteDataSource(ref m_Queries, m_Folder + strFileName + ".xml", m_Folder + strFileName + ".xsd", ref bRequeryable);
 
                         if (!bRequeryable)
                         { wData.Sort = (m_Item as Renvaren.Controls.ItemComboBox).DisplayMember; }
