@@ -125,7 +125,7 @@ namespace FieldForms.Tests
 
 		/// <summary>
 		/// Runs start, and each step, in order, once its window is shown; fails when a step throws,
-		/// or is not reached within 30 seconds.
+		/// or when start has not returned within 30 seconds.
 		/// </summary>
 		public static void Run(Action start, params KeyValuePair<Predicate<Form>, Action<Form>>[] steps)
 		{
@@ -136,18 +136,16 @@ namespace FieldForms.Tests
 			timer.Interval = 50;
 			timer.Tick += delegate
 			{
-				if (queue.Count == 0)
-					return;
 				if (DateTime.Now > deadline)
 				{
-					error = new TimeoutException(queue.Count + " step(s) not reached");
+					error = new TimeoutException(queue.Count + " step(s) not reached, or a window left open");
 					queue.Clear();
 					System.Windows.Forms.Application.Exit();
 					return;
 				}
 				foreach (Form form in System.Windows.Forms.Application.OpenForms)
 				{
-					if (form.Visible && queue.Peek().Key(form))
+					if (queue.Count > 0 && form.Visible && queue.Peek().Key(form))
 					{
 						Action<Form> act = queue.Dequeue().Value;
 						try
