@@ -714,18 +714,17 @@ namespace Renvaren.Controls
 			return bounds;
 		}
 
+		/// <summary>
+		/// The keys that reach KeyDown instead of moving the focus.
+		/// </summary>
+		internal static bool IsNavigationKey(Keys keyData)
+		{
+			return keyData == Keys.Up || keyData == Keys.Down || keyData == Keys.Left || keyData == Keys.Right || keyData == Keys.Enter;
+		}
+
 		protected override bool IsInputKey(Keys keyData)
 		{
-			switch (keyData)
-			{
-				case Keys.Up:
-				case Keys.Down:
-				case Keys.Left:
-				case Keys.Right:
-				case Keys.Enter:
-					return true;
-			}
-			return base.IsInputKey(keyData);
+			return IsNavigationKey(keyData) || base.IsInputKey(keyData);
 		}
 
 		protected override void OnMouseDown(MouseEventArgs e)

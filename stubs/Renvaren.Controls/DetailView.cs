@@ -288,16 +288,7 @@ namespace Renvaren.Controls
 
 		protected override bool IsInputKey(Keys keyData)
 		{
-			switch (keyData)
-			{
-				case Keys.Up:
-				case Keys.Down:
-				case Keys.Left:
-				case Keys.Right:
-				case Keys.Enter:
-					return true;
-			}
-			return base.IsInputKey(keyData);
+			return AdvancedList.IsNavigationKey(keyData) || base.IsInputKey(keyData);
 		}
 	}
 }

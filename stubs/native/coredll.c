@@ -11,9 +11,8 @@
  *   [HKEY_CURRENT_USER\Software\Renvaren\FieldForms Sync]
  *   FormsPath=\My Documents\FieldForms\
  *
- * - "[ROOT\Sub\Key]" starts a key: root name (HKEY_CLASSES_ROOT,
- *   HKEY_CURRENT_USER, HKEY_LOCAL_MACHINE or HKEY_USERS), a backslash, the
- *   sub key.  A key exists exactly when it has a section line.
+ * - "[ROOT\Sub\Key]" starts a key: root name (HKEY_CURRENT_USER or
+ *   HKEY_LOCAL_MACHINE), a backslash, the sub key.  A key exists exactly when it has a section line.
  * - "Name=Value" gives a string value (REG_SZ) of the current key.  The name
  *   runs to the first '='; nothing around the '=' is trimmed.  "=Value" is the
  *   default (unnamed) value.  Lines before the first section are ignored.
@@ -36,8 +35,7 @@
 #define MAX_KEYS 64
 
 static const struct { unsigned int hkey; const char *name; } roots[] = {
-    { 0x80000000u, "HKEY_CLASSES_ROOT" },  { 0x80000001u, "HKEY_CURRENT_USER" },
-    { 0x80000002u, "HKEY_LOCAL_MACHINE" }, { 0x80000003u, "HKEY_USERS" } };
+    { 0x80000001u, "HKEY_CURRENT_USER" }, { 0x80000002u, "HKEY_LOCAL_MACHINE" } };
 
 static char *keys[MAX_KEYS];   /* opened key names; handle = index + 1 */
 
@@ -98,7 +96,7 @@ static int lookup(const char *key, const char *name, char **value)
 }
 
 /* UTF-8 to UTF-16LE; writes to out when non-NULL, returns the byte count.
- * Invalid sequences become U+FFFD. */
+ * A byte that starts no sequence becomes U+FFFD. */
 static int to_utf16(const unsigned char *s, unsigned char *out)
 {
     int n = 0, len, i;
@@ -111,8 +109,7 @@ static int to_utf16(const unsigned char *s, unsigned char *out)
             if ((s[i] & 0xC0) != 0x80) { len = 0; break; }
             c = (c << 6) | (s[i] & 0x3F);
         }
-        if (len == 0 || (len == 2 && c < 0x80) || (len == 3 && c < 0x800) || (len == 4 && c < 0x10000)
-            || c > 0x10FFFF || (c >= 0xD800 && c <= 0xDFFF)) { c = 0xFFFD; len = len ? len : 1; }
+        if (len == 0) { c = 0xFFFD; len = 1; }
         s += len;
         if (c >= 0x10000) {
             c -= 0x10000;
