@@ -71,11 +71,11 @@ namespace FieldForms.Tests
 				{
 					AdvancedList list = Ui.Get<AdvancedList>(form, "advancedList1");
 					Assert.Equal("Orders", form.Text);
-					Assert.Equal(14, list.DataRows.Count);
-					for (int i = 0; i < 15; i++)
+					Assert.Equal(16, list.DataRows.Count);
+					for (int i = 0; i < 17; i++)
 						Ui.Key(list, Keys.Down);
-					Assert.Equal(13, list.ActiveRowIndex);
-					for (int i = 0; i < 15; i++)
+					Assert.Equal(15, list.ActiveRowIndex);
+					for (int i = 0; i < 17; i++)
 						Ui.Key(list, Keys.Up);
 					Assert.Equal(0, list.ActiveRowIndex);
 					Ui.Press(form, "btnCancel");
@@ -106,24 +106,24 @@ namespace FieldForms.Tests
 			{
 				Detail(form =>
 				{
-					Assert.Equal("1/14 Order", form.Text);
+					Assert.Equal("1/16 Order", form.Text);
 					Assert.Equal("Alder Farm", Editor(form, "Customer").Text);
 					Ui.Press(form, "btnRight");
 					Ui.Key(Ui.Get<DetailView>(form, "detailView1"), Keys.Right);
-					Assert.Equal("3/14 Order", form.Text);
+					Assert.Equal("3/16 Order", form.Text);
 					Assert.Equal("Cedar Mill", Editor(form, "Customer").Text);
 					Ui.Press(form, "btnLeft");
-					Assert.Equal("2/14 Order", form.Text);
+					Assert.Equal("2/16 Order", form.Text);
 					Ui.Menu(form, "menuLast");
-					Assert.Equal("14/14 Order", form.Text);
+					Assert.Equal("16/16 Order", form.Text);
 					Ui.Menu(form, "menuFirst");
-					Assert.Equal("1/14 Order", form.Text);
+					Assert.Equal("1/16 Order", form.Text);
 					Ui.Run(() => Ui.Menu(form, "menuGoTo"), Ui.Window<GoToForm>(goTo =>
 					{
 						Ui.Get<NumericUpDown>(goTo, "numericUpDown1").Value = 5;
 						Ui.Get<Button>(goTo, "btnOK").PerformClick();
 					}));
-					Assert.Equal("5/14 Order", form.Text);
+					Assert.Equal("5/16 Order", form.Text);
 				});
 			}
 		}
@@ -137,9 +137,9 @@ namespace FieldForms.Tests
 				{
 					Type(form, "Customer", "Zed");
 					Ui.Press(form, "btnRight");
-					Assert.Equal("2/14 Order*", form.Text);
+					Assert.Equal("2/16 Order*", form.Text);
 					Ui.Press(form, "btnSave");
-					Assert.Equal("2/14 Order", form.Text);
+					Assert.Equal("2/16 Order", form.Text);
 				});
 				Assert.Equal("Zed", Saved(forms).Rows[0]["Customer"]);
 			}
@@ -155,7 +155,7 @@ namespace FieldForms.Tests
 					Type(form, "Customer", "Zed");
 					Ui.Press(form, "btnUndo");
 					Assert.Equal("Alder Farm", Editor(form, "Customer").Text);
-					Assert.Equal("1/14 Order", form.Text);
+					Assert.Equal("1/16 Order", form.Text);
 				});
 				Assert.Equal("Alder Farm", Saved(forms).Rows[0]["Customer"]);
 			}
@@ -169,12 +169,12 @@ namespace FieldForms.Tests
 				Detail(form =>
 				{
 					Ui.Press(form, "btnNew");
-					Assert.Equal("15/15 Order", form.Text);
+					Assert.Equal("17/17 Order", form.Text);
 					Assert.NotEqual(Guid.Empty, Current(form)["Id"]);
 					Ui.Press(form, "btnLeft");
-					Assert.Equal("14/15 Order*", form.Text);
+					Assert.Equal("16/17 Order*", form.Text);
 					Ui.Press(form, "btnNew");
-					Assert.NotEqual(Current(form)["Id"], ((DataRowView)Ui.Get<CurrencyManager>(form, "ListManager").List[14]).Row["Id"]);
+					Assert.NotEqual(Current(form)["Id"], ((DataRowView)Ui.Get<CurrencyManager>(form, "ListManager").List[16]).Row["Id"]);
 				});
 			}
 		}
@@ -187,9 +187,9 @@ namespace FieldForms.Tests
 				Detail(form =>
 				{
 					Ui.Run(() => Ui.Press(form, "btnDelete"), Ui.Answer("Confirmation", "Cancel"));
-					Assert.Equal("1/14 Order", form.Text);
+					Assert.Equal("1/16 Order", form.Text);
 					Ui.Run(() => Ui.Press(form, "btnDelete"), Ui.Answer("Confirmation", "OK"));
-					Assert.Equal("1/13 Order*", form.Text);
+					Assert.Equal("1/15 Order*", form.Text);
 					Assert.Equal("Birch Hall", Editor(form, "Customer").Text);
 				});
 			}
@@ -205,7 +205,7 @@ namespace FieldForms.Tests
 					Type(form, "Customer", "Zed");
 					Ui.Press(form, "btnRight");
 					Ui.Run(() => Ui.Menu(form, "menuRestore"), Ui.Answer("Are you sure ?", "Yes"));
-					Assert.Equal("1/14 Order", form.Text);
+					Assert.Equal("1/16 Order", form.Text);
 					Assert.Equal("Alder Farm", Editor(form, "Customer").Text);
 				});
 			}

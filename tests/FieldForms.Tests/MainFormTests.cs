@@ -232,7 +232,7 @@ namespace FieldForms.Tests
 				{
 					Ui.Run(() => Ui.Main(forms.InDb("2 Order list.xrf")), Ui.Window<ALForm>(form =>
 					{
-						Assert.Equal(14, Ui.Get<AdvancedList>(form, "advancedList1").DataRows.Count);
+						Assert.Equal(16, Ui.Get<AdvancedList>(form, "advancedList1").DataRows.Count);
 						form.Close();
 					}));
 					Ui.Run(() => Ui.Main(forms.InDb("Nothing.xrf")), Ui.Answer("Error displaying the form", "OK"));
