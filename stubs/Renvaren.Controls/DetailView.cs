@@ -84,7 +84,7 @@ namespace Renvaren.Controls
 	{
 		public ItemComboBox() : base(new ComboBox())
 		{
-			((ComboBox)Editor).DropDownStyle = ComboBoxStyle.DropDownList;
+			Combo.DropDownStyle = ComboBoxStyle.DropDownList;
 		}
 
 		private ComboBox Combo
