@@ -3,6 +3,10 @@
 // one page shown at a time (a tab each), items bound to the columns of DataSource through the
 // form's BindingContext, and the ItemGotFocus and ItemLostFocus events.
 //
+// The items bind as the device's data binding did: an editor shows the current row, and a value
+// the user changes goes into that row at once, inside an edit begun for it, so the form's
+// CurrencyManager commits it (EndCurrentEdit, moving) or takes it back (CancelCurrentEdit).
+//
 // LoadXml reads a detail form's template from a file of this shape:
 //   <DetailView>
 //     <Page Text="Order">
@@ -14,6 +18,8 @@
 // into its column.
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
 using System.Windows.Forms;
 using System.Xml;
 
@@ -57,9 +63,17 @@ namespace Renvaren.Controls
 		}
 
 		/// <summary>
-		/// The editor's property that holds the column's value.
+		/// The column's value as the editor holds it.
 		/// </summary>
-		internal abstract string BoundProperty { get; }
+		internal abstract object Value { get; set; }
+
+		/// <summary>
+		/// A value as a text box shows it: its type's invariant text, "" for none.
+		/// </summary>
+		internal static string Format(object value)
+		{
+			return value == null ? "" : TypeDescriptor.GetConverter(value).ConvertToInvariantString(value);
+		}
 
 		protected override void OnResize(EventArgs e)
 		{
@@ -74,9 +88,10 @@ namespace Renvaren.Controls
 		{
 		}
 
-		internal override string BoundProperty
+		internal override object Value
 		{
-			get { return "Text"; }
+			get { return Editor.Text; }
+			set { Editor.Text = Format(value); }
 		}
 	}
 
@@ -109,9 +124,10 @@ namespace Renvaren.Controls
 			set { Combo.ValueMember = value; }
 		}
 
-		internal override string BoundProperty
+		internal override object Value
 		{
-			get { return "SelectedValue"; }
+			get { return Combo.SelectedValue; }
+			set { Combo.SelectedValue = value; }
 		}
 	}
 
@@ -154,6 +170,8 @@ namespace Renvaren.Controls
 		private TabControl m_pages = new TabControl();
 		private ItemCollection m_items = new ItemCollection();
 		private object m_dataSource;
+		private CurrencyManager m_manager;
+		private bool m_showing;
 
 		public event ItemEventHandler ItemGotFocus;
 		public event ItemEventHandler ItemLostFocus;
@@ -210,12 +228,49 @@ namespace Renvaren.Controls
 			set
 			{
 				m_dataSource = value;
-				foreach (Item item in m_items.List)
-				{
-					item.Editor.DataBindings.Clear();
-					if (value != null && item.Column != null)
-						item.Editor.DataBindings.Add(item.BoundProperty, value, item.Column);
-				}
+				m_manager = (CurrencyManager)BindingContext[value];
+				m_manager.CurrentChanged += new EventHandler(Manager_Changed);
+				m_manager.ItemChanged += new ItemChangedEventHandler(Manager_Changed);
+				Manager_Changed(this, EventArgs.Empty);
+			}
+		}
+
+		/// <summary>
+		/// Shows the current row in the items.
+		/// </summary>
+		private void Manager_Changed(object sender, EventArgs e)
+		{
+			if (m_manager.Position < 0)
+				return;
+			DataRowView row = (DataRowView)m_manager.Current;
+			m_showing = true;
+			foreach (Item item in m_items.List)
+			{
+				if (item.Column != null)
+					item.Value = row[item.Column];
+			}
+			m_showing = false;
+		}
+
+		/// <summary>
+		/// Puts a value that the user changed into the current row, inside an edit.
+		/// </summary>
+		private void Editor_ValueChanged(object sender, EventArgs e)
+		{
+			Item item = (Item)((Control)sender).Parent;
+			if (m_showing || m_manager == null || m_manager.Position < 0 || item.Column == null)
+				return;
+			DataRowView row = (DataRowView)m_manager.Current;
+			if (Item.Format(row[item.Column]) == Item.Format(item.Value))
+				return;
+			row.BeginEdit();
+			try
+			{
+				row[item.Column] = item.Value;
+			}
+			catch (ArgumentException)
+			{
+				// Text that is not (yet) a value of the column's type leaves the row as it is.
 			}
 		}
 
@@ -245,7 +300,10 @@ namespace Renvaren.Controls
 					{
 						((ItemComboBox)item).DisplayMember = element.GetAttribute("DisplayMember");
 						((ItemComboBox)item).ValueMember = element.GetAttribute("ValueMember");
+						((ComboBox)item.Editor).SelectedValueChanged += new EventHandler(Editor_ValueChanged);
 					}
+					else
+						item.Editor.TextChanged += new EventHandler(Editor_ValueChanged);
 					// Docked items stack from the top in the order they are brought to the front.
 					item.Dock = DockStyle.Top;
 					item.Editor.GotFocus += new EventHandler(Editor_GotFocus);

@@ -40,13 +40,22 @@ namespace FieldForms.Tests
 		}
 
 		/// <summary>
-		/// Types the text into the item and leaves it, which hands the text to the binding.
+		/// Taps the item, which shows its page and focuses its editor.
+		/// </summary>
+		static Control Focus(DVForm form, string item)
+		{
+			DetailView view = Ui.Get<DetailView>(form, "detailView1");
+			view.SelectedItem = view.Items[item];
+			Assert.True(Editor(form, item).Focused);
+			return Editor(form, item);
+		}
+
+		/// <summary>
+		/// Types the text into the item, which keeps the focus.
 		/// </summary>
 		static void Type(DVForm form, string item, string text)
 		{
-			Control editor = Editor(form, item);
-			editor.Text = text;
-			Ui.Call(editor, "OnValidating", new System.ComponentModel.CancelEventArgs());
+			Focus(form, item).Text = text;
 		}
 
 		static DataRow Current(DVForm form)
@@ -146,18 +155,53 @@ namespace FieldForms.Tests
 		}
 
 		[Fact]
+		public void DetailForm_SaveTakesTheFieldStillBeingEdited()
+		{
+			using (Forms forms = new Forms())
+			{
+				Detail(form =>
+				{
+					Type(form, "Customer", "Alder Menu");
+					Ui.Menu(form, "menuSave");
+					Assert.Equal("1/16 Order", form.Text);
+				});
+				Assert.Equal("Alder Menu", Saved(forms).Rows[0]["Customer"]);
+			}
+		}
+
+		[Fact]
+		public void DetailForm_FocusWithoutChangeIsNoEdit()
+		{
+			using (new Forms())
+			{
+				Detail(form =>
+				{
+					foreach (string item in new[] { "Customer", "Date", "Status", "Qty", "Customer" })
+						Focus(form, item);
+					Ui.Press(form, "btnRight");
+					Assert.Equal("2/16 Order", form.Text);
+					Ui.Press(form, "btnCancel");
+					Assert.Equal(DialogResult.Cancel, form.DialogResult);
+				});
+			}
+		}
+
+		[Fact]
 		public void DetailForm_UndoDropsPendingEdit()
 		{
 			using (Forms forms = new Forms())
 			{
 				Detail(form =>
 				{
-					Type(form, "Customer", "Zed");
-					Ui.Press(form, "btnUndo");
-					Assert.Equal("Alder Farm", Editor(form, "Customer").Text);
-					Assert.Equal("1/16 Order", form.Text);
+					foreach (string quantity in new[] { "99", "55" })
+					{
+						Type(form, "Qty", quantity);
+						Ui.Press(form, "btnUndo");
+						Assert.Equal("12", Editor(form, "Qty").Text);
+						Assert.Equal("1/16 Order", form.Text);
+					}
 				});
-				Assert.Equal("Alder Farm", Saved(forms).Rows[0]["Customer"]);
+				Assert.Equal(12, Saved(forms).Rows[0]["Qty"]);
 			}
 		}
 
