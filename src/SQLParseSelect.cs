@@ -13,9 +13,9 @@ namespace Renvaren.FieldForms
 	public class SQLParseSelect
 	{
 		// Quoted strings, with '' as an escaped quote; an unterminated one runs to the end.
-		private static readonly Regex s_Quoted = new Regex("'(?:[^']|'')*'?");
+		private static readonly Regex m_sQuoted = new Regex("'(?:[^']|'')*'?");
 
-		private static readonly Regex s_Select = new Regex(
+		private static readonly Regex m_sSelect = new Regex(
 			@"^select\b.*?\bfrom\s+(?<table>\S+)(?:\s+where\b(?<where>.*?))?(?:\s+order\s+by\b(?<sort>.*))?$",
 			RegexOptions.IgnoreCase | RegexOptions.Singleline);
 
@@ -32,9 +32,9 @@ namespace Renvaren.FieldForms
 
 			// Blank out quoted strings, keeping their length, so that keywords inside them are
 			// not seen; the parts are then cut from the original text at the same positions.
-			string masked = s_Quoted.Replace(text, m => new string('\'', m.Length));
+			string masked = m_sQuoted.Replace(text, delegate(Match m) { return new string('\'', m.Length); });
 
-			Match match = s_Select.Match(masked);
+			Match match = m_sSelect.Match(masked);
 			if(!match.Success)
 			{
 				throw new Exception("SQLParseSelect: '"+command+"' is not a query of the form 'select ... from Table [where ...] [order by ...]'");

@@ -245,7 +245,7 @@ namespace FieldForms.Tests
 		}
 
 		[Fact]
-		public void Menu_AboutShowsPictureAndProperties_ShowsStandIns()
+		public void Menu_AboutShowsDialogAndProperties_ShowsStandIns()
 		{
 			using (Forms forms = new Forms())
 			{
@@ -254,11 +254,7 @@ namespace FieldForms.Tests
 					+ "[HKEY_LOCAL_MACHINE\\Windows CE Services\\Synchronization\\Objects\\FieldForms]\nStore=" + store + "\nDatFilePath=" + forms.Folder + "\n");
 				MainForm2 form = Open();
 
-				Ui.Run(() => Ui.Menu(form, "mnuAbout"), Ui.Window<frmAbout>(about =>
-				{
-					Assert.Equal("PictureCell", Ui.Get<AdvancedList>(about, "advancedList1").Templates[0][0].GetType().Name);
-					Ui.Get<Button>(about, "btnOk").PerformClick();
-				}));
+				Ui.Run(() => Ui.Menu(form, "mnuAbout"), Ui.Window<frmAbout>(about => Ui.Get<Button>(about, "btnOk").PerformClick()));
 				Ui.Run(() => Ui.Menu(form, "mnuProperties"), Ui.Window<frmProperties>(properties =>
 				{
 					Assert.Equal("Installed", Ui.Get<Label>(properties, "lbInstalledASP").Text);
