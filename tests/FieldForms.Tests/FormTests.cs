@@ -138,7 +138,7 @@ namespace FieldForms.Tests
 		}
 
 		[Fact]
-		public void DetailForm_EditMarksTitleAndSaveWritesDataFile()
+		public void DetailForm_EditMarksTitleAndSaveWritesDataFileWithFieldStillBeingEdited()
 		{
 			using (Forms forms = new Forms())
 			{
@@ -147,25 +147,12 @@ namespace FieldForms.Tests
 					Type(form, "Customer", "Zed");
 					Ui.Press(form, "btnRight");
 					Assert.Equal("2/16 Order*", form.Text);
-					Ui.Press(form, "btnSave");
+					Type(form, "Customer", "Birch Menu");
+					Ui.Menu(form, "menuSave");
 					Assert.Equal("2/16 Order", form.Text);
 				});
 				Assert.Equal("Zed", Saved(forms).Rows[0]["Customer"]);
-			}
-		}
-
-		[Fact]
-		public void DetailForm_SaveTakesTheFieldStillBeingEdited()
-		{
-			using (Forms forms = new Forms())
-			{
-				Detail(form =>
-				{
-					Type(form, "Customer", "Alder Menu");
-					Ui.Menu(form, "menuSave");
-					Assert.Equal("1/16 Order", form.Text);
-				});
-				Assert.Equal("Alder Menu", Saved(forms).Rows[0]["Customer"]);
+				Assert.Equal("Birch Menu", Saved(forms).Rows[1]["Customer"]);
 			}
 		}
 
