@@ -127,7 +127,13 @@ namespace Renvaren.Controls
 		internal override object Value
 		{
 			get { return Combo.SelectedValue; }
-			set { Combo.SelectedValue = value; }
+			set
+			{
+				Combo.SelectedValue = value;
+				// A value that the list does not hold (DBNull included) shows nothing.
+				if (!object.Equals(Combo.SelectedValue, value))
+					Combo.SelectedIndex = -1;
+			}
 		}
 	}
 

@@ -211,6 +211,23 @@ namespace FieldForms.Tests
 		}
 
 		[Fact]
+		public void DetailForm_NewRecordShowsNoStatusUntilOneIsPicked()
+		{
+			using (new Forms())
+			{
+				Detail(form =>
+				{
+					Ui.Press(form, "btnNew");
+					ComboBox combo = (ComboBox)Focus(form, "Status");
+					Assert.Equal(-1, combo.SelectedIndex);
+					Assert.Equal("", combo.Text);
+					combo.SelectedIndex = 0;
+					Assert.Equal("X", Current(form)["Status"]);
+				});
+			}
+		}
+
+		[Fact]
 		public void DetailForm_DeleteAsksAndRemovesRecord()
 		{
 			using (new Forms())
