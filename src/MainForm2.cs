@@ -436,6 +436,12 @@ namespace Renvaren.FieldForms
             m_folder = Path.GetDirectoryName(file) + Path.DirectorySeparatorChar;
             
             Row row = LoadDirPropertyRow(m_folder);
+            // A folder without a readable properties.db has no QUERIES property, so the form opens
+            // without queries.
+            if (row == null)
+            {
+                row = new Row(cDbRow, cDbRowSelected, m_dirPropertyMap);
+            }
 
             //
             // Try to load Queries table
@@ -535,7 +541,7 @@ namespace Renvaren.FieldForms
                 {
                     RecentFileCells[shown].UrlFormatString = files[i];
                     RecentFileCells[shown].FormatString = (string)dir["DATABASE"];
-                    m_splashRow[shown] = cDbRow;
+                    m_splashRow[shown] = cSplashIconDb;
                     shown++;
                 }
                 else

@@ -230,11 +230,16 @@ namespace FieldForms.Tests
 				Environment.CurrentDirectory = forms.Folder;
 				try
 				{
-					Ui.Run(() => Ui.Main(forms.InDb("2 Order list.xrf")), Ui.Window<ALForm>(form =>
+					// The second time the folder has no properties.db.
+					for (int i = 0; i < 2; i++)
 					{
-						Assert.Equal(16, Ui.Get<AdvancedList>(form, "advancedList1").DataRows.Count);
-						form.Close();
-					}));
+						Ui.Run(() => Ui.Main(forms.InDb("2 Order list.xrf")), Ui.Window<ALForm>(form =>
+						{
+							Assert.Equal(16, Ui.Get<AdvancedList>(form, "advancedList1").DataRows.Count);
+							form.Close();
+						}));
+						File.Delete(forms.InDb("properties.db"));
+					}
 					Ui.Run(() => Ui.Main(forms.InDb("Nothing.xrf")), Ui.Answer("Error displaying the form", "OK"));
 				}
 				finally
