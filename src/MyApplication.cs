@@ -39,6 +39,8 @@ namespace Renvaren.FieldForms
 		[DllImport("coredll.dll", SetLastError=true)]
 		internal static extern int RegQueryValueEx(uint hKey, string lpValueName,
 			int lpReserved, ref KeyType lpType, byte [] lpData, ref int lpcbData);
+		[DllImport("coredll.dll", SetLastError=true)]
+		internal static extern int RegCloseKey(uint hKey);
 		static private string m_sCurrentFolder;
 		public static string CurrentFolder
 		{
@@ -87,7 +89,11 @@ namespace Renvaren.FieldForms
 				if( RegOpenKeyEx(HKEY_CURRENT_USER, FormsSyncKey, 0, 
 					KEY_ALL_ACCESS, ref phkResult) == 0 )
 				{
-					RegQueryValueEx(phkResult, FormsFolderKeyValue, 0, ref keyType, Buffer , ref BufferSize);
+					int result = RegQueryValueEx(phkResult, FormsFolderKeyValue, 0, ref keyType, Buffer , ref BufferSize);
+					RegCloseKey(phkResult);
+					// A missing or unreadable value is fatal too.
+					if( result != 0 )
+						throw new Exception("Cannot read registry value");
 					// BufferSize comes back as the byte count including the two-byte UTF-16
 					// terminator. For example, "\Forms" returns 14 bytes and 12 are decoded.
 					m_sFormsFolder = Encoding.Unicode.GetString(Buffer, 0, BufferSize-2);

@@ -223,6 +223,7 @@ namespace Renvaren.FieldForms
 				{
 					this.lbDataASP.Text = "Missing";
 				}
+				MyApplication.RegCloseKey(hKEY);
 			}
 			else
 			{
@@ -256,6 +257,7 @@ namespace Renvaren.FieldForms
 				{
 					this.lbPathRS.Text = "Missing";
 				}
+				MyApplication.RegCloseKey(hKEY);
 			}
 			else
 			{

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the Windows CE registry calls of coredll.dll (RegOpenKeyEx and
- * RegQueryValueEx), built as libcoredll.so so Mono can resolve
+ * Stand-in for the Windows CE registry calls of coredll.dll (RegOpenKeyEx,
+ * RegQueryValueEx and RegCloseKey), built as libcoredll.so so Mono can resolve
  * [DllImport("coredll.dll")] on Linux.  Keys and values are read from a plain
  * text file whose path is in the environment variable FIELDFORMS_REGISTRY; the
  * variable is read and the file re-read at each call.
@@ -128,7 +128,7 @@ EXPORT int RegOpenKeyEx(unsigned int hKey, const char *lpSubKey, int ulOptions,
 {
     const char *parent = key_name(hKey);
     char *full;
-    int i, free_slot = -1;
+    int i;
     (void)ulOptions; (void)samDesired;
 
     if (!parent) return ERROR_INVALID_HANDLE;
@@ -136,13 +136,19 @@ EXPORT int RegOpenKeyEx(unsigned int hKey, const char *lpSubKey, int ulOptions,
     if (!(full = malloc(strlen(parent) + strlen(lpSubKey) + 2))) return ERROR_OUTOFMEMORY;
     sprintf(full, *lpSubKey ? "%s\\%s" : "%s", parent, lpSubKey);
     if (!lookup(full, NULL, NULL)) { free(full); return ERROR_FILE_NOT_FOUND; }
-    for (i = 0; i < MAX_KEYS; i++) {   /* reuse the handle of a key opened before */
-        if (keys[i] && same(keys[i], full)) { free(full); *phkResult = (unsigned int)i + 1; return ERROR_SUCCESS; }
-        if (!keys[i] && free_slot < 0) free_slot = i;
-    }
-    if (free_slot < 0) { free(full); return ERROR_OUTOFMEMORY; }
-    keys[free_slot] = full;
-    *phkResult = (unsigned int)free_slot + 1;
+    for (i = 0; i < MAX_KEYS && keys[i]; i++)
+        ;
+    if (i == MAX_KEYS) { free(full); return ERROR_OUTOFMEMORY; }
+    keys[i] = full;
+    *phkResult = (unsigned int)i + 1;
+    return ERROR_SUCCESS;
+}
+
+EXPORT int RegCloseKey(unsigned int hKey)
+{
+    if (hKey < 1 || hKey > MAX_KEYS || !keys[hKey - 1]) return ERROR_INVALID_HANDLE;
+    free(keys[hKey - 1]);
+    keys[hKey - 1] = NULL;
     return ERROR_SUCCESS;
 }
 
