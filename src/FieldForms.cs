@@ -932,7 +932,7 @@ namespace Renvaren.FieldForms
 
         private void ListManager_ItemChanged(object sender, ItemChangedEventArgs e)
         {
-            if (!this.m_data.HasChanges())
+            if (this.m_data.HasChanges())
             {
                 OnDataSetChanged();
             }
