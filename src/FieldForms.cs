@@ -44,7 +44,7 @@ namespace Renvaren.FieldForms
 
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.back16x16.ico")));
             toolBar1.ImageList = imageList1;
-            toolBar1.Buttons[0].ImageIndex = 0;
+            btnCancel.ImageIndex = 0;
         }
 
         protected override void Dispose(bool disposing)
@@ -337,16 +337,15 @@ namespace Renvaren.FieldForms
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.save16x16.ico")));
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.delete16x16.ico")));
             toolBar1.ImageList = imageList1;
-            // Toolbar slots are Cancel 0, Undo 2, Save 3, Left 5, Right 6, New 8, Delete 9, with
-            // separators at 1, 4 and 7. Image indexes follow the Add order above: left 0, right 1,
-            // new 2, back 3, undo 4, save 5, delete 6.
-            toolBar1.Buttons[0].ImageIndex = 3;
-            toolBar1.Buttons[2].ImageIndex = 4;
-            toolBar1.Buttons[3].ImageIndex = 5;
-            toolBar1.Buttons[5].ImageIndex = 0;
-            toolBar1.Buttons[6].ImageIndex = 1;
-            toolBar1.Buttons[8].ImageIndex = 2;
-            toolBar1.Buttons[9].ImageIndex = 6;
+            // Image indexes follow the Add order above: left 0, right 1, new 2, back 3, undo 4,
+            // save 5, delete 6.
+            btnCancel.ImageIndex = 3;
+            btnUndo.ImageIndex = 4;
+            btnSave.ImageIndex = 5;
+            btnLeft.ImageIndex = 0;
+            btnRight.ImageIndex = 1;
+            btnNew.ImageIndex = 2;
+            btnDelete.ImageIndex = 6;
 
             this.inputPanel1 = new Microsoft.WindowsCE.Forms.InputPanel();
             this.inputPanel1.EnabledChanged += new EventHandler(this.inputPanel1_EnabledChanged);

@@ -351,8 +351,8 @@ namespace Renvaren.FieldForms
             imageList1.Images.Add(new Icon(Assembly.GetExecutingAssembly().GetManifestResourceStream("Renvaren.FieldForms.Images.refresh16x16.ico")));
             toolBar1.ImageList = imageList1;
             // Image indexes follow the order the icons were added: back, then refresh.
-            toolBar1.Buttons[0].ImageIndex = 0;
-            toolBar1.Buttons[1].ImageIndex = 1;
+            tbBack.ImageIndex = 0;
+            tbRefresh.ImageIndex = 1;
 
             //
             // Add columns to data set used to store form definitions

@@ -83,7 +83,7 @@ namespace Renvaren.FieldForms
 				KeyType keyType;
 				uint phkResult = 0;
 				int BufferSize = 512;
-				byte [] Buffer = new byte[512];
+				byte [] Buffer = new byte[BufferSize];
 				keyType = KeyType.String;
 				// A missing key is treated as fatal and the application exits.
 				if( RegOpenKeyEx(HKEY_CURRENT_USER, FormsSyncKey, 0, 

@@ -191,11 +191,11 @@ namespace Renvaren.FieldForms
 		{
 			UInt32 hKEY = 0;
 			int lpbData = 512;
-			byte[] data = new byte[512];
+			byte[] data = new byte[lpbData];
 			MyApplication.KeyType mykeytype = MyApplication.KeyType.String;
 
-			if(MyApplication.RegOpenKeyEx(0x80000002u, 
-				ActiveSyncProviderKey, 0, 0xF003F, ref hKEY) == 0)
+			if(MyApplication.RegOpenKeyEx(MyApplication.HKEY_LOCAL_MACHINE, 
+				ActiveSyncProviderKey, 0, MyApplication.KEY_ALL_ACCESS, ref hKEY) == 0)
 			{
 				//  Installed
 				this.lbInstalledASP.Text = "Installed";
@@ -205,7 +205,8 @@ namespace Renvaren.FieldForms
 				{
 					// lpbData now holds the bytes written, including the two-byte string
 					// terminator, which is dropped: "AB" returns 6 bytes and 4 are decoded. The
-					// same variable is reused, so it is set back to 512 before the next query.
+					// same variable is reused, so it is set back to the buffer size before the next
+					// query.
 					this.lbStoreASP.Text = System.Text.Encoding.Unicode.GetString(data, 0, lpbData-2);
 				}
 				else
@@ -213,7 +214,7 @@ namespace Renvaren.FieldForms
 					this.lbStoreASP.Text = "Missing";
 				}
 				//get data value:
-				lpbData = 512;
+				lpbData = data.Length;
 				if (MyApplication.RegQueryValueEx(hKEY, ActiveSyncProviderDataKeyValue,
 					0, ref mykeytype, data, ref lpbData) == 0)
 				{
@@ -238,17 +239,17 @@ namespace Renvaren.FieldForms
 		{
 			UInt32 hKEY = 0;
 			int lpbData = 512;
-			byte[] data = new byte[512];
+			byte[] data = new byte[lpbData];
 			MyApplication.KeyType mykeytype = MyApplication.KeyType.String;
 
-			if(MyApplication.RegOpenKeyEx(0x80000001u, 
-				"Software\\Renvaren\\FieldForms Sync",
-				0, 0xF003F, ref hKEY) == 0)
+			if(MyApplication.RegOpenKeyEx(MyApplication.HKEY_CURRENT_USER, 
+				MyApplication.FormsSyncKey,
+				0, MyApplication.KEY_ALL_ACCESS, ref hKEY) == 0)
 			{
 				//  Installed
 				this.lbInstalledRS.Text = "Installed";
 				//get path:
-				if (MyApplication.RegQueryValueEx(hKEY, "FormsPath",
+				if (MyApplication.RegQueryValueEx(hKEY, MyApplication.FormsFolderKeyValue,
 					0, ref mykeytype, data, ref lpbData) == 0)
 				{
 					this.lbPathRS.Text = System.Text.Encoding.Unicode.GetString(data, 0, lpbData-2);
