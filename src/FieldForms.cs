@@ -172,11 +172,11 @@ namespace Renvaren.FieldForms
 
                 advancedList1.LoadXml(xmlForm);
 
-                bool CompositeKey = false;
+                bool isQuery = false;
 
                 SQLParser p = new SQLParser(m_Folder);
                 // The parser receives the queries by ref, so it may replace m_Queries.
-                m_data = p.ExecuteDataSource(ref m_Queries, xmlData, xsdSchema, ref CompositeKey);
+                m_data = p.ExecuteDataSource(ref m_Queries, xmlData, xsdSchema, ref isQuery);
 
                 // A table without a primary key throws here, which the catch below turns into
                 // DialogResult.Abort.
@@ -506,7 +506,7 @@ namespace Renvaren.FieldForms
             this.Menu = this.mainMenu1;
             this.Text = "Details";
             this.KeyDown += new KeyEventHandler(this.DVForm_KeyDown);
-            this.Closing += new System.ComponentModel.CancelEventHandler(this.Form1_Closing);
+            this.Closing += new System.ComponentModel.CancelEventHandler(this.DVForm_Closing);
         }
 
         internal class GuidGen
@@ -688,7 +688,7 @@ namespace Renvaren.FieldForms
             if (m_data.HasChanges() && MessageBox.Show("You are leaving the current form.\r\nAll modifications will be lost.", "Are you sure ?", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) == DialogResult.No)
                 return;
 
-            // Marks the changes as accepted without writing them, so Form1_Closing finds nothing
+            // Marks the changes as accepted without writing them, so DVForm_Closing finds nothing
             // to save and the modifications are discarded.
             m_data.AcceptChanges();
 
@@ -807,13 +807,13 @@ namespace Renvaren.FieldForms
                 {
                     // Each item is looked up by Index first, then by Name when the item at that
                     // index has a different name.
-                    Renvaren.Controls.Item m_Item = detailView1.Items[Convert.ToInt32(rRow["Index"])];
-                    if (m_Item.Name != Convert.ToString(rRow["Name"]))
+                    Renvaren.Controls.Item item = detailView1.Items[Convert.ToInt32(rRow["Index"])];
+                    if (item.Name != Convert.ToString(rRow["Name"]))
                     {
-                        m_Item = detailView1.Items[Convert.ToString(rRow["Name"])];
+                        item = detailView1.Items[Convert.ToString(rRow["Name"])];
                     }
 
-                    if (m_Item is Renvaren.Controls.ItemComboBox)
+                    if (item is Renvaren.Controls.ItemComboBox)
                     {
                         string strFileName = Convert.ToString(rRow["DataSource"]);
 
@@ -824,9 +824,9 @@ namespace Renvaren.FieldForms
                         DataView wData = p.ExecuteDataSource(ref m_Queries, m_Folder + strFileName + ".xml", m_Folder + strFileName + ".xsd", ref bRequeryable);
 
                         if (!bRequeryable)
-                        { wData.Sort = (m_Item as Renvaren.Controls.ItemComboBox).DisplayMember; }
+                        { wData.Sort = (item as Renvaren.Controls.ItemComboBox).DisplayMember; }
 
-                        (m_Item as Renvaren.Controls.ItemComboBox).DataSource = wData;
+                        (item as Renvaren.Controls.ItemComboBox).DataSource = wData;
                     }
                 }
             }
@@ -846,7 +846,7 @@ namespace Renvaren.FieldForms
             if (e.Button == btnSave)   { SaveData(); }
         }
 
-        private void Form1_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void DVForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             this.ListManager.EndCurrentEdit();
 

@@ -366,27 +366,27 @@ namespace Renvaren.FieldForms
             Font myFont = new Font("Tahoma", 9, FontStyle.Underline);
             for (int i = 0; i <= cRecentDbCount; i++)
             {
-                Renvaren.Controls.LinkCell cell = new Renvaren.Controls.LinkCell();
-                cell.Alignment = Renvaren.Controls.Alignment.Center;
+                Renvaren.Controls.LinkCell linkCell = new Renvaren.Controls.LinkCell();
+                linkCell.Alignment = Renvaren.Controls.Alignment.Center;
                 // Links stack 22 pixels apart from y = 80, so link 5 sits at 80 + 5 * 22 = 190 and
                 // ends at 212, inside the 270-pixel splash template. Its icon sits one pixel
                 // lower, left of the link.
-                cell.Bounds = new Rectangle(30, 80 + i * 22, -1, 22);
-                cell.TextFont = myFont;
-                cell.ActiveColor = Color.Purple;
+                linkCell.Bounds = new Rectangle(30, 80 + i * 22, -1, 22);
+                linkCell.TextFont = myFont;
+                linkCell.ActiveColor = Color.Purple;
 
-                advancedList1.Templates[cSplashTemplate].CellTemplates.Add(cell);
-                RecentFileCells[i] = cell;
+                advancedList1.Templates[cSplashTemplate].CellTemplates.Add(linkCell);
+                RecentFileCells[i] = linkCell;
 
-                Renvaren.Controls.ImageCell cell1 = new Renvaren.Controls.ImageCell();
-                cell1.Alignment = Renvaren.Controls.Alignment.Left;
-                cell1.AutoTransparent = true;
-                cell1.Bounds = new Rectangle(11, 81 + i * 22, 20, 20);
+                Renvaren.Controls.ImageCell iconCell = new Renvaren.Controls.ImageCell();
+                iconCell.Alignment = Renvaren.Controls.Alignment.Left;
+                iconCell.AutoTransparent = true;
+                iconCell.Bounds = new Rectangle(11, 81 + i * 22, 20, 20);
                 // Column i of the splash row selects this icon's image from ALImageList2.
-                cell1.CellSource.ColumnIndex = i;
-                cell1.ImageList = ALImageList2;
-                cell1.Name = "Icon";
-                advancedList1.Templates[cSplashTemplate].CellTemplates.Add(cell1);
+                iconCell.CellSource.ColumnIndex = i;
+                iconCell.ImageList = ALImageList2;
+                iconCell.Name = "Icon";
+                advancedList1.Templates[cSplashTemplate].CellTemplates.Add(iconCell);
             }
             m_RecentFileList = new RecentFileList();
 
@@ -833,7 +833,7 @@ namespace Renvaren.FieldForms
                 }
 
                 string Folder = (string)formDefinitionRow["Folder"];
-                string FullTamplateFileName = Folder + (string)formDefinitionRow["Template"];
+                string FullTemplateFileName = Folder + (string)formDefinitionRow["Template"];
                 string FullSchemaFileName = Folder + (string)formDefinitionRow["Schema"];
                 string FullDataSourceFileName = Folder + (string)formDefinitionRow["DataSource"];
 
@@ -857,7 +857,7 @@ namespace Renvaren.FieldForms
                     form.SetFormOption("Queries", (string)formDefinitionRow["Queries"]);
                 }
                 m_RecentFileList.Save();
-                form.Show(FullTamplateFileName, FullSchemaFileName, FullDataSourceFileName);
+                form.Show(FullTemplateFileName, FullSchemaFileName, FullDataSourceFileName);
                 advancedList1.Focus();
                 // Read again after Show so the list shows the data file's current write time.
                 formDefinitionRow["ChangeDate"] = GetDataSourceChangeDate(FullDataSourceFileName);

@@ -25,24 +25,24 @@ namespace Renvaren.FieldForms
 		/// If both files exist, the first table is returned unfiltered. Otherwise the data file's
 		/// name without extension, such as "Open" for "Open.xml", is looked up as a stored query.
 		/// </summary>
-		public DataView ExecuteDataSource(ref DataSet m_Queries, string xmlData, string xsdSchema, ref bool isQuery)
+		public DataView ExecuteDataSource(ref DataSet queries, string xmlData, string xsdSchema, ref bool isQuery)
 		{
 			if(File.Exists(xmlData) && File.Exists(xsdSchema))
 			{
 				isQuery = false;
-				DataSet m_dsData = new DataSet();
+				DataSet dsData = new DataSet();
 
-				m_dsData.ReadXmlSchema(xsdSchema);
-				m_dsData.ReadXml(xmlData);
+				dsData.ReadXmlSchema(xsdSchema);
+				dsData.ReadXml(xmlData);
 
-				DataView dv = new DataView(m_dsData.Tables[0]) ; 
+				DataView dv = new DataView(dsData.Tables[0]) ; 
 				return dv;
 			}
 			// get query
 			string sQueryName = Path.GetFileNameWithoutExtension(xmlData);			
-			if(m_Queries != null && m_Queries.Tables.Contains("Queries"))
+			if(queries != null && queries.Tables.Contains("Queries"))
 			{
-				foreach(DataRow dr in m_Queries.Tables["Queries"].Rows)
+				foreach(DataRow dr in queries.Tables["Queries"].Rows)
 				{
 					// The first row with a matching name wins.
 					if(Convert.ToString(dr["Name"]) == sQueryName)
@@ -76,12 +76,12 @@ namespace Renvaren.FieldForms
 			
 			try
 			{
-				DataSet m_Data = new DataSet();
+				DataSet dsData = new DataSet();
 		
 				// Connection is used as a raw path prefix, so it needs its own trailing separator.
-				m_Data.ReadXmlSchema(Connection+parse.TableName+".xsd");
-				m_Data.ReadXml(Connection+parse.TableName+".xml");
-				dta = m_Data.Tables[parse.TableName];
+				dsData.ReadXmlSchema(Connection+parse.TableName+".xsd");
+				dsData.ReadXml(Connection+parse.TableName+".xml");
+				dta = dsData.Tables[parse.TableName];
 			}
 			catch
 			{
