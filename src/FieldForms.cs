@@ -184,7 +184,7 @@ namespace Renvaren.FieldForms
 
                 advancedList1.DataSource = m_data;
 
-                this.Text = string.Format("{0}", m_formName);
+                this.Text = m_formName;
 
                 advancedList1.Focus();
 
@@ -855,7 +855,7 @@ namespace Renvaren.FieldForms
             {
                 // Any close with pending changes saves automatically. A failed save cancels the
                 // close so the edits are not lost.
-                e.Cancel = SaveData() ? false : true;
+                e.Cancel = !SaveData();
             }
         }
 

@@ -982,16 +982,15 @@ namespace Renvaren.FieldForms
         /// </summary>
         private string GetDataSourceQuery(string datasource)
         {
-            string fileName, retVal;
+            string fileName;
             if (m_Queries != null && m_Queries.Tables.Contains("Queries"))
             {
                 foreach (DataRow queryRow in m_Queries.Tables["Queries"].Rows)
                 {
                     fileName = queryRow["Name"] + ".xml";
-                    if (fileName == Convert.ToString(datasource))
+                    if (fileName == datasource)
                     {
-                        retVal = Convert.ToString(queryRow["Content"]);
-                        return retVal;
+                        return Convert.ToString(queryRow["Content"]);
                     }
                 }
             }

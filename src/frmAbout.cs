@@ -89,18 +89,14 @@ namespace Renvaren.FieldForms
 
 		internal static Bitmap LoadBitmap( string name )
 		{
-			Bitmap img_bmp = null;
-			System.IO.Stream str = null;
-
 			System.Reflection.Assembly assm = System.Reflection.Assembly.GetExecutingAssembly();
 			// This is the manifest resource name, so it must match the embedded file exactly, or
 			// the next line throws.
-			str = assm.GetManifestResourceStream( name );
+			System.IO.Stream str = assm.GetManifestResourceStream( name );
 			if (str == null)
 				throw new NullReferenceException("Unable to load resource: " + name );
 
-			img_bmp = new Bitmap(str);
-			return img_bmp;
+			return new Bitmap(str);
 		}
 
 		public PictureCell(ImageCell ic, Image img) : base (ic)

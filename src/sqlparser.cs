@@ -35,8 +35,7 @@ namespace Renvaren.FieldForms
 				dsData.ReadXmlSchema(xsdSchema);
 				dsData.ReadXml(xmlData);
 
-				DataView dv = new DataView(dsData.Tables[0]) ; 
-				return dv;
+				return new DataView(dsData.Tables[0]);
 			}
 			// get query
 			string sQueryName = Path.GetFileNameWithoutExtension(xmlData);			
@@ -50,9 +49,7 @@ namespace Renvaren.FieldForms
 						isQuery = true;
 																		
 						string sCommand = Convert.ToString(dr["Content"]);
-						DataView dvQuery = ExecuteCommand(sCommand);
-
-						return dvQuery; 
+						return ExecuteCommand(sCommand);
 					}
 				}
 			}
@@ -89,8 +86,7 @@ namespace Renvaren.FieldForms
 				throw new Exception("SQLParse: Specified table '"+parse.TableName+"' could not be found");
 			}
 
-			DataView dv = new DataView(dta, parse.WhereClause, parse.SortClause, DataViewRowState.ModifiedCurrent|DataViewRowState.CurrentRows);
-			return dv ; 
+			return new DataView(dta, parse.WhereClause, parse.SortClause, DataViewRowState.ModifiedCurrent|DataViewRowState.CurrentRows);
 		}
 
 		public string Connection
